@@ -37,7 +37,7 @@ public class StartTests
     [InlineData("Dalnonix:Odp:ApiCircuitBreakerFailureThreshold", "1", "ApiCircuitBreakerFailureThreshold must be between 2")]
     [InlineData("Dalnonix:Odp:Instances:Europe:PrivateApiKey", "", "Instance 'Europe': The PrivateApiKey field is required.")]
     [InlineData("Dalnonix:Odp:Instances:America:PublicApiKey", "eu-public", "Duplicate PublicApiKey 'eu-public' in instances")]
-    [InlineData("Dalnonix:Odp:Instances:America:Tracking:Sites:0", "main", "CMS site 'main' is mapped in both instance")]
+    [InlineData("Dalnonix:Odp:Instances:America:Tracking:Sites:0", "main", "is mapped in both instance 'America' and 'Europe'")]
     public async Task Bad_settings_stop_the_host_with_their_message(string key, string value, string message)
     {
         var error = await Assert.ThrowsAsync<OptionsValidationException>(() => StartHost(OdpTestHost.Settings(Api, (key, value))));
