@@ -10,10 +10,8 @@ using System.Xml.Linq;
 
 namespace EPiServer.Framework.Localization
 {
-    public abstract class LocalizationProvider(string name)
+    public abstract class LocalizationProvider
     {
-        public string Name { get; } = name;
-
         public abstract string? GetString(string key, CultureInfo culture);
     }
 
@@ -51,7 +49,7 @@ namespace EPiServer.Framework.Localization.XmlResources
                     using var stream = a.GetManifestResourceStream(n)!;
                     return XDocument.Load(stream);
                 }));
-            return new XmlLocalizationProvider(name, documents.ToList());
+            return new XmlLocalizationProvider(documents.ToList());
         }
     }
 
@@ -62,7 +60,7 @@ namespace EPiServer.Framework.Localization.XmlResources
         /// </summary>
         private readonly Dictionary<string, Dictionary<string, string>> _texts = new(StringComparer.OrdinalIgnoreCase);
 
-        public XmlLocalizationProvider(string name, IEnumerable<XDocument> documents) : base(name)
+        public XmlLocalizationProvider(IEnumerable<XDocument> documents)
         {
             foreach (var language in documents.SelectMany(d => d.Root!.Elements("language")))
             {
