@@ -20,10 +20,10 @@ public class CriterionTests(OdpServerFixture server) : IClassFixture<OdpServerFi
         OdpTestHost.Services(OdpTestHost.Settings(apiBase, changes), services => services.ConfigureHttpClientDefaults(
             client => client.AddHttpMessageHandler(() => new CallCounter(() => Interlocked.Increment(ref _calls)))));
 
-    private static bool IsMatch(IServiceProvider services, AudienceCondition condition, string? cookies)
+    private static bool IsMatch(IServiceProvider services, AudienceCondition condition, string? cookies, string audienceId = "newsletter")
     {
         var criterion = ActivatorUtilities.CreateInstance<OdpAudienceCriterion>(services);
-        criterion.Model = new OdpAudienceCriterionModel { Instance = "eu-public", Condition = condition.ToString(), AudienceId = "newsletter" };
+        criterion.Model = new OdpAudienceCriterionModel { Instance = "eu-public", Condition = condition.ToString(), AudienceId = audienceId };
         var context = new DefaultHttpContext();
         if (cookies is not null)
         {
@@ -33,13 +33,14 @@ public class CriterionTests(OdpServerFixture server) : IClassFixture<OdpServerFi
     }
 
     [Fact]
-    public void Member_matches_MemberOf_and_the_answers_are_cached()
+    public void Member_matches_MemberOf_also_by_the_dropdown_value_and_the_answers_are_cached()
     {
         using var services = Services(server.BaseUrl);
         Assert.True(IsMatch(services, AudienceCondition.MemberOf, "vuid=visitor-1"));
         Assert.False(IsMatch(services, AudienceCondition.NotaMemberOf, "vuid=visitor-1"));
         Assert.False(IsMatch(services, AudienceCondition.MemberOf, "vuid=visitor-2"));
         Assert.True(IsMatch(services, AudienceCondition.NotaMemberOf, "vuid=visitor-2"));
+        Assert.True(IsMatch(services, AudienceCondition.MemberOf, "vuid=visitor-1", "eu-public::newsletter"));
         Assert.Equal(2, _calls);
     }
 

@@ -48,6 +48,12 @@ public static class AudienceSizeFormatter
         thousandPower = Math.Min(thousandPower, Suffixes.Length - 1);
 
         var divisor = Math.Pow(10, thousandPower * 3);
+        // A value that rounds up to 1000 of this suffix, such as 999,950, takes the next one: "≈ 1M".
+        if (Math.Round(value / divisor, 1, MidpointRounding.AwayFromZero) >= 1000 && thousandPower < Suffixes.Length - 1)
+        {
+            thousandPower++;
+            divisor *= 1000;
+        }
         // The divisor is a double, so the fraction is kept. For example, 2,460,000 / 1e6 = 2.46,
         // which F1 prints as "2.5", giving "≈ 2.5M".
         var rounded = value / divisor;

@@ -8,6 +8,7 @@ using EPiServer.Personalization.VisitorGroups;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Dalnonix.Cms.Odp.Audiences.Models;
+using Dalnonix.Cms.Odp.Audiences.SelectionFactories;
 using Dalnonix.Cms.Odp.Services;
 
 namespace Dalnonix.Cms.Odp.Audiences.Criteria;
@@ -52,11 +53,13 @@ public class OdpAudienceCriterion : CriterionBase<OdpAudienceCriterionModel>
             }
 
             var client = _apiClientFactory.GetClient(Model.Instance);
+            // The audience dropdown's value is "publicKey::audienceId"; the id is the part after the separator.
+            var audienceId = Model.AudienceId.Split(OdpAudienceSelectionFactory.Separator, 2)[^1];
             // IsMatch is synchronous, so the call blocks on the async result.
-            var members = client.CheckAudienceMembershipAsync(identifiers, new[] { Model.AudienceId })
+            var members = client.CheckAudienceMembershipAsync(identifiers, new[] { audienceId })
                 .GetAwaiter().GetResult();
 
-            var isMember = members.Contains(Model.AudienceId);
+            var isMember = members.Contains(audienceId);
             // For example, a member under NotaMemberOf gives false, and a non-member gives true.
             return negate ? !isMember : isMember;
         }
