@@ -2,7 +2,6 @@
  * Extension helpers that locate services through the CMS initialization engine and look up a site
  * definition and its tracking names.
  */
-using System.Collections.Generic;
 using EPiServer.Framework.Initialization;
 using EPiServer.Web;
 using Microsoft.Extensions.DependencyInjection;
@@ -20,7 +19,7 @@ internal static class CmsCompat
         return context.Locate.Advanced.GetRequiredService<T>();
     }
 
-    public static object? GetOdpService(this InitializationEngine context, System.Type serviceType)
+    public static object? GetOdpService(this InitializationEngine context, Type serviceType)
     {
         return context.Locate.Advanced.GetService(serviceType);
     }
@@ -34,11 +33,11 @@ internal static class CmsCompat
     /// <summary>
     /// Yields zero or one name, so a site with no name matches no tracking entry.
     /// </summary>
-    public static IEnumerable<string> GetTrackingSiteNames(this SiteDefinition application)
+    public static IEnumerable<string> GetTrackingSiteNames(this SiteDefinition site)
     {
-        if (!string.IsNullOrEmpty(application.Name))
+        if (!string.IsNullOrEmpty(site.Name))
         {
-            yield return application.Name;
+            yield return site.Name;
         }
     }
 }
