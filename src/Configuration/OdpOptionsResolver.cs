@@ -6,6 +6,8 @@
  * enabled. Nothing is rebuilt after the constructor, so configuration changes made later are not
  * seen by this resolver.
  */
+using Microsoft.Extensions.Options;
+
 namespace Dalnonix.Cms.Odp.Configuration;
 
 public class OdpOptionsResolver
@@ -15,7 +17,7 @@ public class OdpOptionsResolver
     private readonly Dictionary<string, ResolvedInstanceOptions> _byCmsSiteName;
     private readonly IReadOnlyList<(string Name, ResolvedInstanceOptions Options)> _allInstances;
 
-    public OdpOptionsResolver(Microsoft.Extensions.Options.IOptions<OdpOptions> rootOptions)
+    public OdpOptionsResolver(IOptions<OdpOptions> rootOptions)
     {
         _rootOptions = rootOptions.Value;
         // Public keys match exactly by case, while site names ignore case, so "Main" and "main"
@@ -31,7 +33,7 @@ public class OdpOptionsResolver
             return;
         }
 
-        var list = new List<(string, ResolvedInstanceOptions)>();
+        var list = new List<(string Name, ResolvedInstanceOptions Options)>();
 
         foreach (var (name, instance) in _rootOptions.Instances)
         {
@@ -56,7 +58,7 @@ public class OdpOptionsResolver
 
         // Ordinal sort gives editor dropdowns a fixed order; uppercase sorts first, so "B" comes
         // before "a".
-        list.Sort((a, b) => string.Compare(a.Item1, b.Item1, StringComparison.Ordinal));
+        list.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.Ordinal));
         _allInstances = list.AsReadOnly();
     }
 
