@@ -35,7 +35,7 @@ public record GraphQlError(
     /// The "== true" turns the null from a missing map into false.
     /// </summary>
     public string? Code => Extensions?.TryGetValue("code", out var code) == true ? code?.ToString() : null;
-    
+
     public string? Classification => Extensions?.TryGetValue("classification", out var classification) == true ? classification?.ToString() : null;
 
     public override string ToString()
